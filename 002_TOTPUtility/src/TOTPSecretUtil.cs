@@ -96,7 +96,7 @@ namespace TOTPUtility
         /// Removes the certificates and the whole registry subtree. Afterwards no stored secret can
         /// be recovered.
         /// </summary>
-        public static void cleanYPTOData(string issuer)
+        public static void cleanPRILAFENData(string issuer)
         {
             CryptoWrapper.removeCert(StoreName.My, StoreLocation.CurrentUser);
 
