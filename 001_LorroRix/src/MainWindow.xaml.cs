@@ -118,7 +118,7 @@ namespace LorroRix
             try
             {
                 StackPanel sPanel = getStackPanel(sender);
-                // Children[1] is the Token TextBlock, going by the StackPanel order in the item
+                // Children[1] is the Totp TextBlock, going by the StackPanel order in the item
                 // template.
                 string token = ((TextBlock)sPanel.Children[1]).Text;
                 ((TextBlock)sPanel.Children[1]).Text = "COPIED";

@@ -146,7 +146,7 @@ namespace TOTPUtility
             try
             {
                 X509Store store = new X509Store(st, sl);
-                store.Open(OpenFlags.OpenExistingOnly);
+                store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
                 List<X509Certificate2> tempCerts = new List<X509Certificate2>();
                 foreach (X509Certificate2 cert in store.Certificates)
                 {
