@@ -56,9 +56,18 @@ namespace CERTENROLLLib
 
         internal RSA Key { get; private set; }
 
+        /// <summary>
+        /// Mono's store loses the private key of a certificate when D, DP, DQ or InverseQ starts
+        /// with a zero byte (about one key in 64), so such a key is made again.
+        /// </summary>
         public void Create()
         {
-            Key = new RSACryptoServiceProvider(Length);
+            RSAParameters p;
+            do
+            {
+                Key = new RSACryptoServiceProvider(Length);
+                p = Key.ExportParameters(true);
+            } while (p.D[0] == 0 || p.DP[0] == 0 || p.DQ[0] == 0 || p.InverseQ[0] == 0);
         }
     }
 
