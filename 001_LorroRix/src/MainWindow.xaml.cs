@@ -121,6 +121,7 @@ namespace LorroRix
                 // Children[1] is the Totp TextBlock, going by the StackPanel order in the item
                 // template.
                 string token = ((TextBlock)sPanel.Children[1]).Text;
+                Clipboard.SetText(token);
                 ((TextBlock)sPanel.Children[1]).Text = "COPIED";
                 // After 3 s the rebind puts the token text back in place of "COPIED".
                 Forms.Timer timer2 = new Forms.Timer();
@@ -131,7 +132,6 @@ namespace LorroRix
                 };
                 timer2.Interval = 3000;
                 timer2.Start();
-                Clipboard.SetText(token);
             }
             catch
             {
@@ -184,7 +184,8 @@ namespace LorroRix
             }
             catch
             {
-
+                Forms.MessageBox.Show("The secrets could not be stored and may be lost", "Store failed.", Forms.MessageBoxButtons.OK);
+                refreshList();
             }
 
         }

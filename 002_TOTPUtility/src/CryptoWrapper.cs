@@ -74,8 +74,8 @@ namespace TOTPUtility
             // The key is kept in the user's context, not the machine's.
             privateKey.MachineContext = false;
 
-            // The private key is not exportable.
-            privateKey.ExportPolicy = X509PrivateKeyExportFlags.XCN_NCRYPT_ALLOW_EXPORT_NONE;
+            // The private key is exportable, because CreatePFX below exports it into the PFX.
+            privateKey.ExportPolicy = X509PrivateKeyExportFlags.XCN_NCRYPT_ALLOW_EXPORT_FLAG;
             // The key is created and persisted in the CSP at this point, before any certificate
             // exists for it.
             privateKey.Create();

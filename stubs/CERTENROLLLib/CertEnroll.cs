@@ -19,7 +19,7 @@ namespace CERTENROLLLib
         XCN_NCRYPT_ALLOW_KEY_AGREEMENT_FLAG = 2
     }
 
-    public enum X509PrivateKeyExportFlags { XCN_NCRYPT_ALLOW_EXPORT_NONE }
+    public enum X509PrivateKeyExportFlags { XCN_NCRYPT_ALLOW_EXPORT_NONE, XCN_NCRYPT_ALLOW_EXPORT_FLAG }
 
     public enum ObjectIdGroupId { XCN_CRYPT_HASH_ALG_OID_GROUP_ID }
 
