@@ -45,7 +45,7 @@ namespace TOTPUtility.Tests
         [Fact]
         public void MainWindowBindingsNamePublicPropertiesOfTOTPObj()
         {
-            string xaml = File.ReadAllText(Path.Combine(SourceDir(), "..", "001_LorroRix", "src", "MainWindow.xaml"));
+            string xaml = File.ReadAllText(Path.Combine(SourceDir(), "..", "LorroRix", "src", "MainWindow.xaml"));
             var names = Regex.Matches(xaml, @"\{Binding (\w+)\}").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
 
             Assert.NotEmpty(names);
