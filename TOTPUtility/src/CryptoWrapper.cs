@@ -112,8 +112,8 @@ namespace TOTPUtility
 
             // InstallResponse with AllowUntrustedCertificate puts the self-signed certificate into
             // the user store, which an untrusted root would otherwise block.
-            var enroll = (CX509Enrollment)new CX509Enrollment();
-            ((IX509Enrollment2)enroll).InitializeFromRequest(certrequest);
+            var enroll = new CX509Enrollment();
+            enroll.InitializeFromRequest(certrequest);
 
             // a enrollment encoding will be used to create the request from this .NET string
             enroll.CertificateFriendlyName = subjectName;

@@ -120,12 +120,7 @@ namespace CERTENROLLLib
         }
     }
 
-    public interface IX509Enrollment2
-    {
-        void InitializeFromRequest(CX509CertificateRequestCertificate pRequest);
-    }
-
-    public class CX509Enrollment : IX509Enrollment2
+    public class CX509Enrollment
     {
         private CX509CertificateRequestCertificate request;
 
