@@ -26,12 +26,11 @@ namespace LorroRix.Properties
 		{
 			get
 			{
-				bool flag = object.ReferenceEquals(LorroRix.Properties.Resources.resourceMan, null);
-				if (flag)
+				if (object.ReferenceEquals(resourceMan, null))
 				{
-					LorroRix.Properties.Resources.resourceMan = new ResourceManager("LorroRix.Properties.Resources", typeof(LorroRix.Properties.Resources).Assembly);
+					resourceMan = new ResourceManager("LorroRix.Properties.Resources", typeof(Resources).Assembly);
 				}
-				return LorroRix.Properties.Resources.resourceMan;
+				return resourceMan;
 			}
 		}
 
@@ -40,11 +39,11 @@ namespace LorroRix.Properties
 		{
 			get
 			{
-				return LorroRix.Properties.Resources.resourceCulture;
+				return resourceCulture;
 			}
 			set
 			{
-				LorroRix.Properties.Resources.resourceCulture = value;
+				resourceCulture = value;
 			}
 		}
 	}

@@ -13,7 +13,7 @@ namespace LorroRix.Properties
 		{
 			get
 			{
-				return LorroRix.Properties.Settings.defaultInstance;
+				return defaultInstance;
 			}
 		}
 	}
